@@ -11,7 +11,7 @@ namespace DiagrammingAPI
 {
     /// <summary>
     /// Owns two one-way named pipes to the editor process: requests go out on one, responses come
-    /// in on the other. Each pipe allows one client, and only the current Windows user gets
+    /// in on the other. Each pipe allows one client, and on Windows only the current user gets
     /// read/write access.
     /// </summary>
     public class IpcPipeTransport : IDisposable
@@ -128,16 +128,23 @@ namespace DiagrammingAPI
 
             try
             {
-                PipeSecurity pipeSecurity = new PipeSecurity();
-                pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
-                                 PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                // Off Windows the pipes are in byte mode with no access rule (each frame carries
+                // its own length); Windows keeps message mode and the current-user rule.
+                PipeSecurity pipeSecurity = null;
+                if (IsWindows)
+                {
+                    pipeSecurity = new PipeSecurity();
+                    pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
+                                     PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                }
+                PipeTransmissionMode mode = IsWindows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
 
                 // The 256-byte buffers are on the side each pipe never uses: the request pipe only
                 // writes and the response pipe only reads.
                 this._requestPipeServer = new NamedPipeServerStream(_strPipeRequestName, PipeDirection.Out, 1,
-                    PipeTransmissionMode.Message, PipeOptions.WriteThrough, 256, OUT_BUF_SIZE, pipeSecurity);
+                    mode, PipeOptions.WriteThrough, 256, OUT_BUF_SIZE, pipeSecurity);
                 this._responsePipeServer = new NamedPipeServerStream(_strPipeResponseName, PipeDirection.In, 1,
-                       PipeTransmissionMode.Message, PipeOptions.Asynchronous, IN_BUF_SIZE, 256, pipeSecurity);
+                       mode, PipeOptions.Asynchronous, IN_BUF_SIZE, 256, pipeSecurity);
             }
             catch (Exception exc)
             {
@@ -420,7 +427,9 @@ namespace DiagrammingAPI
 
         /// <summary>
         /// A read of zero bytes on a pipe that is no longer connected means the editor closed it.
-        /// On a pipe that is still connected it only counts as an error, and the loop goes on.
+        /// On Windows, a pipe that is still connected only counts it as an error, and the loop goes
+        /// on; elsewhere the pipe stays connected after the editor closes it, so zero bytes always
+        /// mean closed.
         /// </summary>
         private TransportResult ProcessMessageReceiveResult(Task<int> pipeReadTask, ref byte[] messageBuffer)
          {
@@ -438,7 +447,7 @@ namespace DiagrammingAPI
                     string newContent = UTF8Encoding.UTF8.GetString(messageBuffer, 0, pipeReadTask.Result);
                     _messageManager.OnData(newContent);
                 }
-                else if (IsConnected)
+                else if (IsConnected && IsWindows)
                 {
                     Log.Error(ComposeMessageBody(Tx, "ZERO LENGTH MESSAGE RECEIVED"));
                     result = TransportResult.otherError;
@@ -466,6 +475,8 @@ namespace DiagrammingAPI
             Log.Error(msg + (null == eInner ? "" : " " + eInner.Message));
             throw new EditorException(msg, eInner);
         }
+
+        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         private const int IN_BUF_SIZE = 32768;
         private const int OUT_BUF_SIZE = 32768;
