@@ -228,9 +228,9 @@ namespace DiagrammingAPI
                 if (connectionWaitCancel != null)
                   if (connectionWaitCancel.Token.CanBeCanceled)
                     connectionWaitCancel.Cancel();
-              // The callback runs on the process's Exited event, so this disposal may happen while
-              // the init task is still using _serverProcess.
-              _serverProcess.Dispose();
+              // The callback runs on the process's Exited event, after or while the init task
+              // handles the exit itself, so the process may already be released.
+              _serverProcess?.Dispose();
               _serverProcess = null;
             }, Log);
           _serverProcess = rt.Item1;
@@ -244,6 +244,9 @@ namespace DiagrammingAPI
           // Short pause so a process that quits straight away has already exited when HasExited is
           // checked below.
           Thread.Sleep(500);
+          // An exit meanwhile was handled, and the process released, by the exit callback.
+          if (_serverProcess == null)
+            return;
 
           // Refresh drops cached process information so that HasExited and ExitCode reflect the
           // current state.

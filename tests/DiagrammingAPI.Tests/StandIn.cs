@@ -80,8 +80,10 @@ namespace DiagrammingAPI.Tests
             {
                 try
                 {
-                    string cmdline = File.ReadAllText(Path.Combine(dir, "cmdline"));
-                    if (cmdline.Contains("DiagramEditorStandIn.exe") && cmdline.Contains("--IPC=") && !cmdline.Contains("npm"))
+                    string[] args = File.ReadAllText(Path.Combine(dir, "cmdline")).Split('\0');
+                    if (Path.GetFileName(args[0]).StartsWith("mono", StringComparison.Ordinal) &&
+                        args.Any(a => a.EndsWith("DiagramEditorStandIn.exe", StringComparison.Ordinal)) &&
+                        args.Any(a => a.StartsWith("--IPC=", StringComparison.Ordinal)))
                         pids.Add(int.Parse(Path.GetFileName(dir)));
                 }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException)
