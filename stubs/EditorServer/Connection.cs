@@ -27,11 +27,12 @@ namespace DiagramEditorStandIn
     }
 
     /// <summary>
-    /// What a connection serves: the main pipe pair or an editor's.
+    /// What a connection serves: the main pipe pair or an editor's. A request runs in the order it
+    /// came until it waits (a window stays open while the next requests are answered).
     /// </summary>
     internal interface IService
     {
-        JToken Dispatch(Connection connection, string method, JArray args);
+        Task<JToken> Dispatch(Connection connection, string method, JArray args);
         void OnClosed();
     }
 
@@ -74,7 +75,7 @@ namespace DiagramEditorStandIn
         }
 
         /// <summary>
-        /// Reads frames until the library closes the pipe, serving each request on its own task.
+        /// Reads frames until the library closes the pipe; each request is a task of its own.
         /// A frame is the root, the body's length in UTF-16 characters as 16 digits, then the body.
         /// </summary>
         public void Serve()
@@ -104,13 +105,13 @@ namespace DiagramEditorStandIn
                         break;
                     string body = text.Substring(headerLength, bodyLength);
                     pending.Remove(0, headerLength + bodyLength);
-                    Task.Run(() => Handle(body));
+                    _ = Handle(body);
                 }
             }
             _service.OnClosed();
         }
 
-        private void Handle(string body)
+        private async Task Handle(string body)
         {
             JObject request;
             try
@@ -128,7 +129,7 @@ namespace DiagramEditorStandIn
                 Send(new JObject { ["jsonrpc"] = "2.0", ["id"] = id, ["acknowledge"] = true });
             try
             {
-                JToken result = _service.Dispatch(this, method, request["params"] as JArray ?? new JArray());
+                JToken result = await _service.Dispatch(this, method, request["params"] as JArray ?? new JArray());
                 Send(new JObject { ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = result ?? JValue.CreateNull() });
             }
             catch (Exception exc)

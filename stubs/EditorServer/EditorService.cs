@@ -22,7 +22,7 @@ namespace DiagramEditorStandIn
         private string _savedSvg = "";
         private TaskCompletionSource<bool> _window;
 
-        public JToken Dispatch(Connection connection, string method, JArray args)
+        public async Task<JToken> Dispatch(Connection connection, string method, JArray args)
         {
             switch (method)
             {
@@ -82,7 +82,7 @@ namespace DiagramEditorStandIn
                     AddShapes((string)args[0]);
                     return true;
                 case "OpenEditorWindow":
-                    return OpenWindow();
+                    return await OpenWindow();
                 case "CloseWindow":
                     Interlocked.Exchange(ref _window, null)?.TrySetResult((bool)args[0]);
                     return true;
@@ -224,15 +224,15 @@ namespace DiagramEditorStandIn
         /// <summary>
         /// Stays open until CloseWindow: true keeps the changes made meanwhile, false drops them.
         /// </summary>
-        private JToken OpenWindow()
+        private async Task<bool> OpenWindow()
         {
-            var window = new TaskCompletionSource<bool>();
+            var window = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             if (Interlocked.CompareExchange(ref _window, window, null) != null)
                 throw new RpcFault(RpcFault.Parms, "The editor window is already open");
             string before;
             lock (_lock)
                 before = _svg;
-            bool keep = window.Task.Result;
+            bool keep = await window.Task;
             if (!keep)
                 lock (_lock)
                     _svg = before;

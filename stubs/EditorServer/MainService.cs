@@ -13,7 +13,7 @@ namespace DiagramEditorStandIn
         private string _templateLocation;
         private TaskCompletionSource<bool> _licenseWindow;
 
-        public JToken Dispatch(Connection connection, string method, JArray args)
+        public async Task<JToken> Dispatch(Connection connection, string method, JArray args)
         {
             switch (method)
             {
@@ -63,7 +63,7 @@ namespace DiagramEditorStandIn
                     // No window here: handle 0.
                     return "0";
                 case "OpenLicenseWindow":
-                    return OpenLicenseWindow();
+                    return await OpenLicenseWindow();
                 case "CloseLicenseWindow":
                 case "DestroyLicenseWindow":
                     Interlocked.Exchange(ref _licenseWindow, null)?.TrySetResult(true);
@@ -111,12 +111,12 @@ namespace DiagramEditorStandIn
         /// <summary>
         /// Stays open until CloseLicenseWindow.
         /// </summary>
-        private JToken OpenLicenseWindow()
+        private Task<bool> OpenLicenseWindow()
         {
-            var window = new TaskCompletionSource<bool>();
+            var window = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             if (Interlocked.CompareExchange(ref _licenseWindow, window, null) != null)
                 throw new RpcFault(RpcFault.Parms, "The license window is already open");
-            return window.Task.Result;
+            return window.Task;
         }
 
         /// <summary>
