@@ -65,8 +65,10 @@ namespace DiagramEditorStandIn
                 case "OpenLicenseWindow":
                     return await OpenLicenseWindow();
                 case "CloseLicenseWindow":
-                case "DestroyLicenseWindow":
                     Interlocked.Exchange(ref _licenseWindow, null)?.TrySetResult(true);
+                    return true;
+                case "DestroyLicenseWindow":
+                    // Releases what PrepareLicenseWindow made; an open window stays open.
                     return true;
                 case "LoadCasebookFromFile":
                     string path = (string)args[0];

@@ -40,6 +40,8 @@ namespace DiagrammingAPI.Tests
         /// </summary>
         internal static void Register(string apis = "2,3,4", string serverPath = null)
         {
+            // The stand-ins of the test before end when their pipes close, a moment after Dispose.
+            WaitFor(() => Running().Count == 0);
             Registry.ClassesRoot.DeleteSubKeyTree("DiagrammingApiServer", false);
             if (apis == null)
                 return;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -72,7 +71,9 @@ namespace DiagrammingAPI.Tests
         {
             var got = new List<LogItem>();
             var writer = new LogWriter(got.Add);
-            Task.Run(() => writer.Write(LogEntryType.Info, "T", "from another thread")).Wait();
+            var other = new System.Threading.Thread(() => writer.Write(LogEntryType.Info, "T", "from another thread"));
+            other.Start();
+            other.Join();
             Assert.Empty(got);
             writer.Write(LogEntryType.Info, "T", "from this thread");
             Assert.Equal(new[] { "from another thread", "from this thread" }, got.ConvertAll(i => i.MessageBody));
