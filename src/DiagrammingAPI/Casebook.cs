@@ -150,13 +150,15 @@ namespace DiagrammingAPI {
 			if (Utility.IsEsdEditorDiagram(filePath)) {
 				LoadSvg(File.ReadAllText(filePath));
 			} else {
+				bool isZip;
 				using (var stream = File.OpenRead(filePath)) {
-					if (UtilityZip.IsZipStream(stream)) {
+					isZip = UtilityZip.IsZipStream(stream);
+					if (isZip) {
 						LoadArchive(stream);
-					} else {
-						stream.Close();
-						LoadCasebookJson(EditorManager().ComposeCasebookJsonFromFile(filePath));
 					}
+				}
+				if (!isZip) {
+					LoadCasebookJson(EditorManager().ComposeCasebookJsonFromFile(filePath));
 				}
 			}
 			CasebookPath = filePath;

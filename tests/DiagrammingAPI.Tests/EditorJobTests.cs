@@ -22,12 +22,13 @@ namespace DiagrammingAPI.Tests
         }
 
         /// <summary>
-        /// A desktop file: first byte 1, with the diagram's SVG text inside.
+        /// A desktop file (first byte 1, or the compound-file signature) with the diagram's SVG
+        /// text inside.
         /// </summary>
-        private static string DesktopFile(string svg)
+        private static string DesktopFile(string svg, params byte[] head)
         {
             string path = StandIn.TempPath("desktop.esd");
-            var bytes = new List<byte> { 1, 0, 0, 0 };
+            var bytes = new List<byte>(head.Length > 0 ? head : new byte[] { 1, 0, 0, 0 });
             bytes.AddRange(Encoding.UTF8.GetBytes(svg));
             File.WriteAllBytes(path, bytes.ToArray());
             return path;
@@ -110,6 +111,9 @@ namespace DiagrammingAPI.Tests
                 Assert.Equal(SvgWith("svg file"), editor.Store());
                 editor.LoadFromFile(DesktopFile(SvgWith("desktop file")));
                 Assert.Equal(SvgWith("desktop file"), editor.Store());
+                editor.LoadFromFile(DesktopFile(SvgWith("compound file"), 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1));
+                Assert.Equal(SvgWith("compound file"), editor.Store());
+                Assert.Equal("File open or read failure", Assert.Throws<EditorException>(() => editor.LoadFromFile("/nonexistent/diagram.svg")).Message);
                 editor.LoadFromFile(CbkxFile(manager, SvgWith("casebook")));
                 Assert.Equal(SvgWith("casebook"), editor.Store());
                 Assert.False(editor.IsDiagramDirty);
