@@ -20,6 +20,7 @@ namespace DiagrammingAPI
         private NamedPipeServerStream _responsePipeServer;
         private Task _messageListenerTask;
         private IpcMessageManager _messageManager;
+        private readonly Decoder _responseDecoder = UTF8Encoding.UTF8.GetDecoder();
         private CancellationTokenSource _messageListenerCancel;
         private Action<string> _responseMessageCallback;
         private Action _terminationCallback;
@@ -441,11 +442,12 @@ namespace DiagrammingAPI
             {
                 if (pipeReadTask.Result > 0)
                 {
-                    // Each read is decoded on its own. A multi-byte UTF-8 character split across
-                    // two reads would be decoded wrongly. Framing across reads is handled by
+                    // One decoder for the whole stream keeps a multi-byte UTF-8 character that is
+                    // split across two reads whole. Framing across reads is handled by
                     // IpcMessageManager, which works on characters.
-                    string newContent = UTF8Encoding.UTF8.GetString(messageBuffer, 0, pipeReadTask.Result);
-                    _messageManager.OnData(newContent);
+                    char[] newContent = new char[_responseDecoder.GetCharCount(messageBuffer, 0, pipeReadTask.Result)];
+                    _responseDecoder.GetChars(messageBuffer, 0, pipeReadTask.Result, newContent, 0);
+                    _messageManager.OnData(new string(newContent));
                 }
                 else if (IsConnected && IsWindows)
                 {

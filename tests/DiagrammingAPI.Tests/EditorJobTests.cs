@@ -149,6 +149,23 @@ namespace DiagrammingAPI.Tests
         }
 
         [Fact]
+        public void LargeNonAsciiDiagramCrossesThePipesWhole()
+        {
+            // Answers span many reads, so multi-byte characters fall across read boundaries.
+            var svg = new StringBuilder("<svg xmlns=\"http://www.w3.org/2000/svg\">");
+            for (int i = 0; i < 5000; i++)
+                svg.Append("<text>été ünïcødé €</text>");
+            svg.Append("</svg>");
+            using (var manager = StandIn.Manager())
+            using (Editor editor = manager.NewEditor())
+            {
+                editor.Load(svg.ToString());
+                Assert.Equal(svg.ToString(), editor.Store());
+                Assert.False(editor.IsDiagramDirty);
+            }
+        }
+
+        [Fact]
         public async Task DiagramContentAsync()
         {
             using (var manager = StandIn.Manager())
