@@ -85,12 +85,13 @@ namespace DiagrammingAPI
         }
 
         /// <summary>
-        /// Returns once the request is sent; a failure to send throws here, later failures reach
-        /// onError.
+        /// Returns once the request is sent; the answer is awaited without limit, as its window
+        /// stays open until the user closes it. A failure to send throws here; an error answer or
+        /// a closed pipe reaches onError.
         /// </summary>
         public void Call(RpcRequest req, Action<RpcResponse> onSuccess, Action<EditorException> onError)
         {
-            Send(req, 0).ContinueWith((Task<RpcResponse> t) =>
+            Send(req, -1).ContinueWith((Task<RpcResponse> t) =>
             {
                 if (t.IsFaulted)
                 {

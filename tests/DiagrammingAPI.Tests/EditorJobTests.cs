@@ -236,7 +236,7 @@ namespace DiagrammingAPI.Tests
         }
 
         [Fact]
-        public void AcknowledgedRequestOutlivesItsLifetimeAndAnUnacknowledgedOneTimesOut()
+        public void ModelessEditorAndLicenseWindowsOutliveTheRequestTimeoutAndEndInTheirCloseCallbacks()
         {
             int requestTimeout = EditorManager.RequestTimeout;
             EditorManager.RequestTimeout = 1500;
@@ -248,14 +248,16 @@ namespace DiagrammingAPI.Tests
                     editor.Load(StandIn.Svg);
                     var results = new List<string>();
                     var done = new CountdownEvent(2);
-                    editor.OpenWindowModeless(IntPtr.Zero, (bool keep) => { results.Add("window closed"); done.Signal(); },
-                                              (EditorException e) => { results.Add(e.Message); done.Signal(); });
-                    manager.OpenLicenseWindowModeless(IntPtr.Zero, () => { results.Add("license closed"); done.Signal(); },
-                                                      (EditorException e) => { results.Add(e.Message); done.Signal(); });
+                    Action<string> end = (string result) => { lock (results) results.Add(result); done.Signal(); };
+                    editor.OpenWindowModeless(IntPtr.Zero, (bool keep) => end("window closed"), (EditorException e) => end(e.Message));
+                    manager.OpenLicenseWindowModeless(IntPtr.Zero, () => end("license closed"), (EditorException e) => end(e.Message));
                     Thread.Sleep(2500);
+                    Assert.Empty(results);
                     editor.CloseWindow(true);
+                    manager.CloseLicenseWindow();
                     Assert.True(done.Wait(5000));
-                    Assert.Equal(new[] { "Request timed out: OpenLicenseWindow", "window closed" }, results);
+                    results.Sort(StringComparer.Ordinal);
+                    Assert.Equal(new[] { "license closed", "window closed" }, results);
                 }
             }
             finally
