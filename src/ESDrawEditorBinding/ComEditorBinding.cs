@@ -77,11 +77,11 @@ namespace ESDrawEditorBinding
         public void OpenWindowModeless(int lOwnerWindowHandle, string options)
         { this.Execute(System.Reflection.MethodBase.GetCurrentMethod().Name, lOwnerWindowHandle, options); }
         /// <summary>
-        /// The member name is given literally here, with the same effect as the reflected name used
-        /// elsewhere.
+        /// The editor object has no member named Release; its Dispose is what releases the editor,
+        /// so that name is given literally here.
         /// </summary>
         public void Release()
-        { this.Execute("Release"); }
+        { this.Execute("Dispose"); }
         public void SetGisConfiguration(string config)
         { this.Execute(System.Reflection.MethodBase.GetCurrentMethod().Name, config); }
         public void SetProperty(string propertyName, string propertyValue)
