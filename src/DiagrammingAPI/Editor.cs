@@ -436,18 +436,21 @@ namespace DiagrammingAPI
 		{
 			if (!IsStarted)
 			{
-				using (await _IsStartedMutex.LockAsync().ConfigureAwait(true))
+				// While the lock is held nothing resumes on the caller's context: a UI thread that
+				// blocks on the lock in Get, Set or EnsureEditorStarted would never run the
+				// continuation that releases it. The caller's own await resumes on its context.
+				using (await _IsStartedMutex.LockAsync().ConfigureAwait(false))
 				{
 					if (!IsStarted)
 					{
 						// The connection wait is skipped when the pipe is already connected.
-						if (!IsConnected && !await _rpcClient.WaitForConnectionAsync(EditorManager.RequestTimeout).ConfigureAwait(true))
+						if (!IsConnected && !await _rpcClient.WaitForConnectionAsync(EditorManager.RequestTimeout).ConfigureAwait(false))
 						{
 							throw new EditorException("Editor connection timeout.");
 						}
 						// As in the synchronous path, Startup bypasses CallAsync so it does not
 						// reacquire the held mutex.
-						var result = await _rpcClient.CallAsync(ComposeRequest_Startup(StartupOptions), 0).ConfigureAwait(true);
+						var result = await _rpcClient.CallAsync(ComposeRequest_Startup(StartupOptions), 0).ConfigureAwait(false);
 						IsStarted = true;
 						_modalHelper.SetTargetWindowHandle(ModalWindowHelper.ParseWindowHandle(result.result.ToString()));
 
@@ -457,7 +460,7 @@ namespace DiagrammingAPI
 							// CallAsync re-enters EnsureEditorStartedAsync but returns at once
 							// because IsStarted is already true, so the held lock is not awaited
 							// again.
-							await CallAsync(new RpcRequest("Set", entry.Key, entry.Value)).ConfigureAwait(true);
+							await CallAsync(new RpcRequest("Set", entry.Key, entry.Value)).ConfigureAwait(false);
 						}
 						_pendingProperties.Clear();
 					}

@@ -288,7 +288,8 @@ namespace DiagrammingAPI
 
         /// <summary>
         /// Unlike WaitForConnection, failures here are only logged and give false; nothing throws.
-        /// The same two-stage check then applies.
+        /// The same two-stage check then applies. Nothing here resumes on the caller's context, so
+        /// an editor's startup, which waits here under its lock, never needs a blocked UI thread.
         /// </summary>
         public async Task<bool> WaitForConnectionAsync(int timeoutMs)
         {
@@ -320,14 +321,14 @@ namespace DiagrammingAPI
                         }
                     }
                 }
-            }).ConfigureAwait(true);
+            }).ConfigureAwait(false);
             if (bConnected)
             {
                 using (SemaphoreSlim listenerTaskRunning = new SemaphoreSlim(0, 1))
                 {
                     StartMessageListenerTask(listenerTaskRunning);
                     bool bListenerTaskRunning = await listenerTaskRunning.WaitAsync(EditorManager.RequestTimeout,
-                                                _messageListenerCancel.Token).ConfigureAwait(true);
+                                                _messageListenerCancel.Token).ConfigureAwait(false);
                     bConnected = bListenerTaskRunning;
                     if (bConnected)
                     {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -88,7 +89,43 @@ namespace DiagrammingAPI.Tests
                 Assert.Equal("{\"tiles\":\"none\"}", early.GisConfiguration);
                 Assert.Equal("{\"units\":\"metric\"}", early.UserSettings);
                 Assert.Equal("{\"commands\":[\"addText\",\"showGrid\",\"zoomToFit\"]}", early.Manifest);
+
+                // A UI host sets a property while the editor's async startup holds the lock.
+                using (Editor ui = manager.NewEditor())
+                    OnUiThread((UiContext context) =>
+                    {
+                        Task<string> store = ui.StoreAsync();
+                        ui.Set("units", "imperial");
+                        context.RunUntil(store);
+                        Assert.Equal("imperial", ui.Get("units"));
+                    });
             }
+        }
+
+        /// <summary>
+        /// Like a UI thread's, runs continuations only while its thread pumps them.
+        /// </summary>
+        private sealed class UiContext : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback d, object state) { _queue.Add(() => d(state)); }
+
+            public void RunUntil(Task task) { while (!task.IsCompleted) if (_queue.TryTake(out Action a, 50)) a(); }
+        }
+
+        private static void OnUiThread(Action<UiContext> body)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                var context = new UiContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                try { body(context); } catch (Exception e) { error = e; }
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(20000), "The UI thread is blocked.");
+            Assert.Null(error);
         }
 
         [Fact]
