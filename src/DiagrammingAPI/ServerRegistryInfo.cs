@@ -120,8 +120,7 @@ namespace DiagrammingAPI
         }
         catch (Exception e)
         {
-          // Every registry failure is wrapped, including null values inside a subkey, so callers
-          // only need to handle EditorException.
+          // Every registry failure is wrapped, so callers only need to handle EditorException.
           throw new EditorException("Registry access error.", e);
         }
         finally
@@ -197,10 +196,10 @@ namespace DiagrammingAPI
         {
           using (RegistryKey serverKey = serverParentKey.OpenSubKey(serverKeyname))
           {
-            if (serverKey != null)
+            // A sub-key without an "API" or "Server" value gives null, and is skipped by
+            // GetEditorServerList.
+            if (serverKey != null && serverKey.GetValue("API") != null && serverKey.GetValue("Server") != null)
             {
-              // A missing "API" or "Server" value makes ToString throw a NullReferenceException.
-              // That is not caught here; it is wrapped by GetEditorServerList.
               retVal = MakeServerRegistryInfo(serverKeyname, serverKey.GetValue("API").ToString(), serverKey.GetValue("Server").ToString());
             }
           }

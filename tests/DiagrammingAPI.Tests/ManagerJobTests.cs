@@ -27,6 +27,10 @@ namespace DiagrammingAPI.Tests
                 register.WaitForExit();
             Assert.Equal(StandIn.ServerExe, EditorManager.EditorAppPath);
             Assert.True(EditorManager.IsEditorInstalled);
+            // An installation left without its "Server" value is passed over.
+            using (var broken = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"DiagrammingApiServer\0.9"))
+                broken.SetValue("API", "2,3,4");
+            Assert.Equal(StandIn.ServerExe, EditorManager.EditorAppPath);
 
             StandIn.Register("2,3,4", "/nonexistent/editor.exe");
             Assert.False(EditorManager.IsEditorInstalled);
