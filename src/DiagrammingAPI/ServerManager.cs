@@ -228,13 +228,14 @@ namespace DiagrammingAPI
                 if (connectionWaitCancel != null)
                   if (connectionWaitCancel.Token.CanBeCanceled)
                     connectionWaitCancel.Cancel();
-              // The callback runs on the process's Exited event, after or while the init task
-              // handles the exit itself, so the process may already be released.
-              _serverProcess?.Dispose();
-              _serverProcess = null;
+              // The callback runs on the process's Exited event, on another thread or inside the
+              // init task's HasExited check. It releases the process only while it is stored; the
+              // init task releases the one it has taken.
+              Interlocked.Exchange(ref _serverProcess, null)?.Dispose();
             }, Log);
-          _serverProcess = rt.Item1;
+          // The state is set first, so the exit state of a callback that runs at once stays.
           EditorServerState = rt.Item2;
+          _serverProcess = rt.Item1;
 
           // process did not start
           if (_serverProcess == null)
@@ -244,22 +245,24 @@ namespace DiagrammingAPI
           // Short pause so a process that quits straight away has already exited when HasExited is
           // checked below.
           Thread.Sleep(500);
-          // An exit meanwhile was handled, and the process released, by the exit callback.
-          if (_serverProcess == null)
+          // The process is taken while it is checked, so an exit callback meanwhile does not
+          // release it. An exit before was handled, and the process released, by the callback.
+          Process process = Interlocked.Exchange(ref _serverProcess, null);
+          if (process == null)
             return;
 
           // Refresh drops cached process information so that HasExited and ExitCode reflect the
           // current state.
-          _serverProcess.Refresh();
+          process.Refresh();
           // check that it's running, to prevent the case when the process quits on its own
           // e.g. running in Electron as admin will quit immediately
-          if (_serverProcess.HasExited)
+          if (process.HasExited)
           {
-              SetServerExitState((ServerExitCode)_serverProcess.ExitCode);
-              _serverProcess.Dispose();
-              _serverProcess = null;
+              SetServerExitState((ServerExitCode)process.ExitCode);
+              process.Dispose();
               return;
           }
+          _serverProcess = process;
 
           // wait for NET layer to connect
           _editorManager.OnServerStarted(EditorServerProductName, connectionWaitCancel);
@@ -321,7 +324,7 @@ namespace DiagrammingAPI
           return;
         }
         // handle exitMap gaps for unmapped exitCodes
-        Log.Error(EditorServerProductName + " terminated with exit code " + _serverProcess.ExitCode.ToString(CultureInfo.InvariantCulture));
+        Log.Error(EditorServerProductName + " terminated with exit code " + ((int)exitCode).ToString(CultureInfo.InvariantCulture));
         EditorServerState = ServerState.ServerTerminated;
       }
 
