@@ -30,12 +30,16 @@ namespace DiagrammingAPI
             // handle.
             if (IntPtr.Zero != _targetWindowHandle && IntPtr.Zero != hostWindowHandle)
             {
+                bool wasModal = IsModal;
                 this._hostWindowHandle = hostWindowHandle;
                 EnableHostWindowMenuItems(this._hostWindowHandle, false);
                 HookThreadMessages();
-                // The previous owner is saved so ModalEnd can put it back.
-                this._targetWindowOwnerRestore = NativeMethods.SetWindowLongPtr(
+                // The previous owner is saved so ModalEnd can put it back; a repeated ModalBegin
+                // keeps the one the first saved, as the owner it replaces is already the host.
+                IntPtr previousOwner = NativeMethods.SetWindowLongPtr(
                     new HandleRef(this, this._targetWindowHandle), -8 /*GWLP_HWNDPARENT*/, hostWindowHandle);
+                if (!wasModal)
+                    this._targetWindowOwnerRestore = previousOwner;
             }
         }
 
