@@ -145,7 +145,7 @@ namespace DiagrammingAPI
         }
         catch (Exception e)
         {
-          Log.Error("Failed to start " + ServerPath + ". " + e.Message);
+          Log.Error("Failed to start " + psi.FileName + ". " + e.Message);
 
           serverProcess.Dispose();
           return new Tuple<Process, ServerState>(null, ServerState.ServerUnstartable);
