@@ -39,7 +39,9 @@ namespace DiagrammingAPI
                 IntPtr previousOwner = NativeMethods.SetWindowLongPtr(
                     new HandleRef(this, this._targetWindowHandle), -8 /*GWLP_HWNDPARENT*/, hostWindowHandle);
                 if (!wasModal)
+                {
                     this._targetWindowOwnerRestore = previousOwner;
+                }
             }
         }
 
