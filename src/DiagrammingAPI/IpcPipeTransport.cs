@@ -124,8 +124,8 @@ namespace DiagrammingAPI
         /// </summary>
         public string Initialize(Action< string> responseMessageCallback, Action terminationCallback)
         {
-            string _strPipeRequestName = _strPipeNameRoot + "-Request";
-            string _strPipeResponseName = _strPipeNameRoot + "-Response";
+            string strPipeRequestName = _strPipeNameRoot + "-Request";
+            string strPipeResponseName = _strPipeNameRoot + "-Response";
 
             try
             {
@@ -142,9 +142,9 @@ namespace DiagrammingAPI
 
                 // The 256-byte buffers are on the side each pipe never uses: the request pipe only
                 // writes and the response pipe only reads.
-                this._requestPipeServer = new NamedPipeServerStream(_strPipeRequestName, PipeDirection.Out, 1,
+                this._requestPipeServer = new NamedPipeServerStream(strPipeRequestName, PipeDirection.Out, 1,
                     mode, PipeOptions.WriteThrough, 256, OUT_BUF_SIZE, pipeSecurity);
-                this._responsePipeServer = new NamedPipeServerStream(_strPipeResponseName, PipeDirection.In, 1,
+                this._responsePipeServer = new NamedPipeServerStream(strPipeResponseName, PipeDirection.In, 1,
                        mode, PipeOptions.Asynchronous, IN_BUF_SIZE, 256, pipeSecurity);
             }
             catch (Exception exc)
@@ -171,8 +171,6 @@ namespace DiagrammingAPI
             {
                 try
                 {
-                    // Ordinary read errors do not end the loop. The next pass tries again while
-                    // both pipes stay connected.
                     taskRunningSignal.Release();
                 }
                 catch(Exception exc)
@@ -181,6 +179,8 @@ namespace DiagrammingAPI
                 }
                 byte[] messageBuffer = new Byte[IN_BUF_SIZE];
                 bool messageLoopActive = true;
+                // Ordinary read errors do not end the loop. The next pass tries again while
+                // both pipes stay connected.
                 while (messageLoopActive && IsConnected)
                 {
                     try
@@ -327,9 +327,8 @@ namespace DiagrammingAPI
                 using (SemaphoreSlim listenerTaskRunning = new SemaphoreSlim(0, 1))
                 {
                     StartMessageListenerTask(listenerTaskRunning);
-                    bool bListenerTaskRunning = await listenerTaskRunning.WaitAsync(EditorManager.RequestTimeout,
+                    bConnected = await listenerTaskRunning.WaitAsync(EditorManager.RequestTimeout,
                                                 _messageListenerCancel.Token).ConfigureAwait(false);
-                    bConnected = bListenerTaskRunning;
                     if (bConnected)
                     {
                         Log.Info("IPC listener is active");
@@ -402,7 +401,7 @@ namespace DiagrammingAPI
         {
             Task<int> pipeReadTask = null;
 
-            const string Tx = "<==";
+            const string Rx = "<==";
 
             try
             {
@@ -417,12 +416,12 @@ namespace DiagrammingAPI
             catch (Exception exc)
             {
                 result = TransportResult.otherError;
-                Log.Error(ComposeMessageBody(Tx, "Pipe ReadAsync exception: " + exc.Message));
+                Log.Error(ComposeMessageBody(Rx, "Pipe ReadAsync exception: " + exc.Message));
             }
             if (pipeReadTask == null)
             {
                 result = TransportResult.otherError;
-                Log.Error(ComposeMessageBody(Tx, "Pipe task creation failure"));
+                Log.Error(ComposeMessageBody(Rx, "Pipe task creation failure"));
             }
             return pipeReadTask;
         }
@@ -437,7 +436,7 @@ namespace DiagrammingAPI
          {
             TransportResult result = TransportResult.success;
 
-            const string Tx = "<==";
+            const string Rx = "<==";
 
             if (pipeReadTask.IsCompleted)
             {
@@ -452,12 +451,12 @@ namespace DiagrammingAPI
                 }
                 else if (IsConnected && IsWindows)
                 {
-                    Log.Error(ComposeMessageBody(Tx, "ZERO LENGTH MESSAGE RECEIVED"));
+                    Log.Error(ComposeMessageBody(Rx, "ZERO LENGTH MESSAGE RECEIVED"));
                     result = TransportResult.otherError;
                 }
                 else
                 {
-                    Log.Error(ComposeMessageBody(Tx, "Pipe closed while waiting for message"));
+                    Log.Error(ComposeMessageBody(Rx, "Pipe closed while waiting for message"));
                     result = TransportResult.pipeClosed;
                 }
             }
