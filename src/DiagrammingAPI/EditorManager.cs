@@ -223,7 +223,7 @@ namespace DiagrammingAPI
         /// <summary>
         /// Returns the version string of the currently-running AutoScene Draw NET editor process.
         /// </summary>
-        public string EditorVersion { get { return ((object)Call(new RpcRequest("GetVersion", new object[] { })).result).ToString(); } }
+        public string EditorVersion { get { return Call(new RpcRequest("GetVersion", new object[] { })).result.ToString(); } }
 
         /// <summary>
         /// Returns true if any compatible editor exists on this system.
@@ -232,10 +232,10 @@ namespace DiagrammingAPI
         {
             get
             {
-                string unused = EditorAppPath;
+                string editorAppPath = EditorAppPath;
                 // Both an empty path and a registered path with no file on disk count as not
                 // installed.
-                return (string.IsNullOrEmpty(unused) || !System.IO.File.Exists(unused)) ? false : true;
+                return (string.IsNullOrEmpty(editorAppPath) || !System.IO.File.Exists(editorAppPath)) ? false : true;
             }
         }
 
@@ -903,7 +903,7 @@ namespace DiagrammingAPI
         private void LicenseWindowSetup(IntPtr ownerWindowHandle)
         {
             RpcResponse prepResponse = Call(new RpcRequest("PrepareLicenseWindow", new object[] { }));
-            _modalHelper.SetTargetWindowHandle(ModalWindowHelper.ParseWindowHandle(((object)prepResponse.result).ToString()));
+            _modalHelper.SetTargetWindowHandle(ModalWindowHelper.ParseWindowHandle(prepResponse.result.ToString()));
             _modalHelper.ModalBegin(ownerWindowHandle);
         }
  
