@@ -217,7 +217,7 @@ namespace DiagrammingAPI
             Thread.Sleep(_editorManager.ServerStartConfig.ProcessStartDelayMs);
           // start the process
           var connectionWaitCancel = new CancellationTokenSource();
-          var rt = _editorManager.ServerStartConfig.StartServer(_editorManager.ApiVersionNegotiated, _serverCommunicationToken, (exitCode) => {
+          var startResult = _editorManager.ServerStartConfig.StartServer(_editorManager.ApiVersionNegotiated, _serverCommunicationToken, (exitCode) => {
               // The state is captured before SetServerExitState overwrites it. That lets the code
               // tell an exit during start-up, which must cancel the connection wait, from a later
               // exit.
@@ -234,8 +234,8 @@ namespace DiagrammingAPI
               Interlocked.Exchange(ref _serverProcess, null)?.Dispose();
             }, Log);
           // The state is set first, so the exit state of a callback that runs at once stays.
-          EditorServerState = rt.Item2;
-          _serverProcess = rt.Item1;
+          EditorServerState = startResult.Item2;
+          _serverProcess = startResult.Item1;
 
           // process did not start
           if (_serverProcess == null)
