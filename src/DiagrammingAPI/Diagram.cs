@@ -332,8 +332,7 @@ namespace DiagrammingAPI {
 			// Waits until the user closes the window; true means the changes should be kept.
 			bool saveChanges = await _editor.OpenWindowAsync(hWnd, options).ConfigureAwait(true);
 			if (saveChanges) {
-				var svg = await _editor.StoreAsync(ParentCasebook().EditorManager().EditorStoreOptions).ConfigureAwait(true);
-				Svg = svg;
+				Svg = await _editor.StoreAsync(ParentCasebook().EditorManager().EditorStoreOptions).ConfigureAwait(true);
 			}
 			// As in EditDiagram, a cancel leaves the editor flagged so that the next call restores
 			// the saved Svg.
@@ -628,13 +627,13 @@ namespace DiagrammingAPI {
 		internal bool Load(ZipArchive archive, string id) {
 			// Identity is replaced first, because the archive paths below are built from it.
 			Identity = id;
-			string foldername = ComposeFolderPath();
+			string folderName = ComposeFolderPath();
 			JObject metadataJson = null;
 			// Only JSON parse errors are caught; any other exception raised while reading the
 			// archive propagates to the caller.
 			try {
-				var s = UtilityZip.LoadStringFromArchive(archive, foldername + _metadataName, "");
-				metadataJson = JObject.Parse(s);
+				var metadataString = UtilityZip.LoadStringFromArchive(archive, folderName + _metadataName, "");
+				metadataJson = JObject.Parse(metadataString);
 			} catch (Newtonsoft.Json.JsonReaderException) { }
 			if (metadataJson == null) {
 				ParentCasebook().EditorManager().Log.Error("Failed to load or parse metadata for Diagram " + Identity);
@@ -648,14 +647,14 @@ namespace DiagrammingAPI {
 			// The sentinel is returned only when the entry cannot be read, which lets a missing
 			// SVG entry be told apart from a stored empty SVG.
 			var emptyMarker = "!empty";
-			Svg = UtilityZip.LoadStringFromArchive(archive, foldername + _svgName, emptyMarker);
+			Svg = UtilityZip.LoadStringFromArchive(archive, folderName + _svgName, emptyMarker);
 			if (emptyMarker == Svg) {
 				Svg = "";
-				var s = "Failed to load SVG for Diagram " + Identity;
-				ParentCasebook().EditorManager().Log.Error(s);
+				var message = "Failed to load SVG for Diagram " + Identity;
+				ParentCasebook().EditorManager().Log.Error(message);
 				// A missing SVG is fatal: Svg is reset to empty, then the error is logged and
 				// thrown.
-				throw new EditorException(s);
+				throw new EditorException(message);
 			}
 			return true;
 		}
@@ -666,12 +665,12 @@ namespace DiagrammingAPI {
 		/// </summary>
 		internal async Task<bool> LoadAsync(ZipArchive archive, string id) {
 			Identity = id;
-			string foldername = ComposeFolderPath();
+			string folderName = ComposeFolderPath();
 			JObject metadataJson = null;
 			try {
-				var s = await UtilityZip.LoadStringFromArchiveAsync(archive, foldername + _metadataName, "")
+				var metadataString = await UtilityZip.LoadStringFromArchiveAsync(archive, folderName + _metadataName, "")
 					.ConfigureAwait(true);
-				metadataJson = JObject.Parse(s);
+				metadataJson = JObject.Parse(metadataString);
 			} catch (Newtonsoft.Json.JsonReaderException) { }
 			if (metadataJson == null) {
 				ParentCasebook().EditorManager().Log.Error("Failed to load metadata for Diagram " + Identity);
@@ -681,13 +680,13 @@ namespace DiagrammingAPI {
 				Title = Utility.TryGetString(metadataJson, "Title", "");
 			}
 			var emptyMarker = "!empty";
-			Svg = await UtilityZip.LoadStringFromArchiveAsync(archive, foldername + _svgName, emptyMarker)
+			Svg = await UtilityZip.LoadStringFromArchiveAsync(archive, folderName + _svgName, emptyMarker)
 				.ConfigureAwait(true);
 			if (emptyMarker == Svg) {
 				Svg = "";
-				var s = "Failed to load SVG for Diagram " + Identity;
-				ParentCasebook().EditorManager().Log.Error(s);
-				throw new EditorException(s);
+				var message = "Failed to load SVG for Diagram " + Identity;
+				ParentCasebook().EditorManager().Log.Error(message);
+				throw new EditorException(message);
 			}
 			return true;
 		}
