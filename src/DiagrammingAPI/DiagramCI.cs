@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 
 namespace DiagrammingAPI
 {
-	#region ::DiagramCI.cs::
 	/// <summary>
 	/// Each interface GUID identifies the COM contract, so the GUID must change whenever the member
 	/// list or a DispId changes.
@@ -445,6 +444,5 @@ namespace DiagrammingAPI
         Parms = -32600,
         Parse = -32700
     }
-	#endregion
 
 } // end namespace
