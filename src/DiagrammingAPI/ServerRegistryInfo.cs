@@ -62,7 +62,7 @@ namespace DiagrammingAPI
       /// Get registration info for the latest version of Diagramming server installed on the machine.
       /// </summary>
       /// <param name="apiVersion">Optional minimum API version number.</param>
-      /// <returns>A ServerRegistertyInfo instance representing the latest version installed on the machine. Null if none installed.</returns>
+      /// <returns>A ServerRegistryInfo instance representing the latest version installed on the machine. Null if none installed.</returns>
       public static ServerRegistryInfo GetCompatibleServerInfo(int apiVersion)
       {
         // may throw exception if registry cannot be accessed
